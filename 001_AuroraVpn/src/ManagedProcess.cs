@@ -65,7 +65,7 @@ public sealed class ManagedProcess : IAsyncDisposable
         {
             if (!process.Start())
             {
-                throw new VpnException("process_start_failed", transient: true);
+                throw new VpnException("process_start_failed", retryable: true);
             }
             // Assignment happens after Start, so a child could briefly run outside the job; the
             // catch below kills it if assignment throws.

@@ -176,6 +176,7 @@ public partial class UninstallWindow : Window
             // executable.
             _exePathAfterUpdate = Path.Combine(Deployment.InstallPath, manifest.MainExe);
 
+            TryCloseRunningApp(Path.Combine(_installPath, manifest.MainExe));
             await Deployment.InstallAsync(tempZip, _installPath);
 
             StatusText.Text = "Обновление ярлыка…";

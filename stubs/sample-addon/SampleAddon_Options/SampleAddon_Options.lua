@@ -1,0 +1,3 @@
+-- Stand-in companion addon: adds a slash command.
+SLASH_SAMPLEADDON1 = "/sampleaddon"
+SlashCmdList.SAMPLEADDON = function() print("Sample Addon options.") end

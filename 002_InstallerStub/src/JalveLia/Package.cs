@@ -81,7 +81,8 @@ namespace JalveLia {
 
     /// <summary>
     /// The manifest entry: "Key: value" lines (Id, Title, Version, Folders, Conflicts; lists are
-    /// comma-separated), a blank line, then the sha256sum lines of every file.
+    /// comma-separated; other keys are ignored), a blank line, then the sha256sum lines of every
+    /// file.
     /// </summary>
     public sealed class PackageManifest {
         public string Id { get; private set; }

@@ -48,9 +48,9 @@ public sealed class ManagedProcess : IAsyncDisposable
         process.OutputDataReceived += (_, _) => { };
         process.ErrorDataReceived += (_, e) =>
         {
-            // Lines mentioning a password are dropped before classification and logging so secrets
-            // never reach diagnostics.
-            if (string.IsNullOrEmpty(e.Data) || e.Data.Contains("password", StringComparison.OrdinalIgnoreCase))
+            // Every line is classified, one mentioning a password too; only the failure code, never
+            // the line, reaches diagnostics.
+            if (string.IsNullOrEmpty(e.Data))
             {
                 return;
             }

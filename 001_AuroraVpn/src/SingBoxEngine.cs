@@ -309,7 +309,8 @@ public sealed class TunnelProbe
     public async Task PrepareAsync(CancellationToken ct)
     {
         // Each candidate is resolved before the tunnel exists, so later probes can connect by
-        // address without needing DNS through the tunnel.
+        // address without needing DNS through the tunnel. A new start drops the last start's list.
+        destinations.Clear();
         string[] candidates = ["https://www.microsoft.com/favicon.ico", "https://one.one.one.one/cdn-cgi/trace"];
         foreach (var candidate in candidates)
         {

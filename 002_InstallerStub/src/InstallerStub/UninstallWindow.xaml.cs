@@ -81,7 +81,7 @@ public partial class UninstallWindow : Window
         var response = await client.GetAsync(GetLastVersionUrl).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = System.Text.Json.JsonDocument.Parse(json);
         if (doc.RootElement.TryGetProperty("latest", out var el))
             return el.GetString()?.Trim();
         return null;

@@ -115,7 +115,7 @@ public sealed class SingBoxEngine : IVpnEngine, IAsyncDisposable
         if (!File.Exists(executable)) throw new VpnException("component_missing", false);
         await using (var file = File.OpenRead(executable))
             if (Convert.ToHexString(await SHA256.HashDataAsync(file, ct).ConfigureAwait(false)) !=
-                "AAD0EDE010EAFA7B277E520464F3A66FDE820103D737EFF739F40F3CC9451DCC")
+                BinaryIntegrity.SingBoxSha256)
                 throw new VpnException("component_hash_mismatch", false);
         try
         {

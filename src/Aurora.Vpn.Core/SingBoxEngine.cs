@@ -131,7 +131,7 @@ public sealed class SingBoxEngine : IVpnEngine, IAsyncDisposable
             var pinned = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.FirstOrDefault()
                 ?? throw new VpnException("server_dns_failed", true);
             var physical = WindowsRoutes.Best(pinned);
-            var phys = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
+            var physicalAdapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
             {
                 try
                 {
@@ -148,19 +148,19 @@ public sealed class SingBoxEngine : IVpnEngine, IAsyncDisposable
             Diagnostics.Record("split_bypass", physical.Index + ":" + physical.PrefixLength + ":" +
                 bypass.Count(c => c.Contains('.')) + ":" + bypass.Count(c => c.Contains(':')));
             string? localDns = null;
-            Diagnostics.Record("split_bind", phys == null ? "auto" : physical.Index.ToString());
-            if (phys != null)
-                localDns = phys.GetIPProperties().DnsAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
+            Diagnostics.Record("split_bind", physicalAdapter == null ? "auto" : physical.Index.ToString());
+            if (physicalAdapter != null)
+                localDns = physicalAdapter.GetIPProperties().DnsAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
             // When the bound adapter gives no IPv4 DNS server, any interface with the same index
             // is tried next, then 1.1.1.1.
             if (localDns is null)
             {
-                var physical4 = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
+                var sameIndexAdapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
                 {
                     try { return n.GetIPProperties().GetIPv4Properties()?.Index == physical.Index; }
                     catch { return false; }
                 });
-                localDns = physical4?.GetIPProperties().DnsAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
+                localDns = sameIndexAdapter?.GetIPProperties().DnsAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
                 localDns ??= "1.1.1.1";
             }
             // Each start gets a fresh directory. StopAsync deletes the whole directory, including
@@ -183,7 +183,7 @@ public sealed class SingBoxEngine : IVpnEngine, IAsyncDisposable
                 }
             // Duplicate subnets are removed, because several adapters can share a network.
             SecureFiles.WriteAtomic(path, BuildConfiguration(profile, server, Environment.ProcessPath!, pinned.ToString(), localDns,
-                [.. localSubnets.Distinct()], bypass, phys?.Name));
+                [.. localSubnets.Distinct()], bypass, physicalAdapter?.Name));
             Diagnostics.Record("split_start", "launch");
             job = new ProcessJob();
             process = new ManagedProcess(executable, ["run", "-c", path, "-D", directory], job);

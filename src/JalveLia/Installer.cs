@@ -117,9 +117,9 @@ namespace JalveLia {
                     using (var zip = new FileStream(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
                         foreach (var folder in existing) {
-                            var root2 = PackageSafety.Inside(addons, folder);
-                            foreach (var path in PackageSafety.FilesUnder(root2)) {
-                                var entry = archive.CreateEntry(folder + "/" + path.Substring(root2.Length + 1).Replace('\\', '/'), CompressionLevel.Optimal);
+                            var installed = PackageSafety.Inside(addons, folder);
+                            foreach (var path in PackageSafety.FilesUnder(installed)) {
+                                var entry = archive.CreateEntry(folder + "/" + path.Substring(installed.Length + 1).Replace('\\', '/'), CompressionLevel.Optimal);
                                 using (var input = File.OpenRead(path)) using (var output = entry.Open()) input.CopyTo(output);
                             }
                         }

@@ -129,10 +129,10 @@ namespace JalveLia {
         // Link checks and write probes run before the busy state is entered, so a refusal leaves
         // every control untouched and lets the elevation path close the form cleanly.
         PackageSafety.RejectLinks(forever);
-        string gameFolder = Path.Combine(forever, "Interface");
-        string addons = Path.Combine(gameFolder, "AddOns");
+        string interfaceFolder = Path.Combine(forever, "Interface");
+        string addons = Path.Combine(interfaceFolder, "AddOns");
         PackageSafety.RejectLinks(addons);
-        CheckWrite(gameFolder); CheckWrite(addons);
+        CheckWrite(interfaceFolder); CheckWrite(addons);
       } catch (UnauthorizedAccessException) {
         // An administrator who is still refused would gain nothing from a relaunch, so the error
         // is shown instead of prompting again.

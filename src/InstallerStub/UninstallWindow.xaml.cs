@@ -61,8 +61,7 @@ public partial class UninstallWindow : Window
             // API недоступен — кнопка обновления скрыта
         }
 
-        var showUpdate = updateAvailable;
-        var subtitleText = showUpdate
+        var subtitleText = updateAvailable
             ? "Доступна новая версия. Обновите или удалите программу с компьютера."
             : "Установлена актуальная версия. Удалите программу при необходимости.";
         // ConfigureAwait(false) above lets this continuation run on a thread-pool thread, so the
@@ -70,7 +69,7 @@ public partial class UninstallWindow : Window
         Dispatcher.Invoke(() =>
         {
             SubtitleText.Text = subtitleText;
-            UpdateButton.Visibility = showUpdate ? Visibility.Visible : Visibility.Collapsed;
+            UpdateButton.Visibility = updateAvailable ? Visibility.Visible : Visibility.Collapsed;
         });
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace JalveLia {
@@ -110,8 +111,8 @@ namespace JalveLia {
         }
       }
       // A null conflicts list is treated as empty; matches are only reported, never removed.
-      string[] conflicts = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(package.Manifest.Conflicts ?? new string[0],
-        folder => Directory.Exists(Path.Combine(forever, "Interface", "AddOns", folder))));
+      string[] conflicts = (package.Manifest.Conflicts ?? new string[0])
+        .Where(folder => Directory.Exists(Path.Combine(forever, "Interface", "AddOns", folder))).ToArray();
       status.Text = (installed.Count == 0 ? "Ready to install." : "Installed: " + string.Join(", ", installed) + ".")
         + "\r\n\r\nExisting bundled folders will be backed up and replaced. Your saved settings and other addons stay in place."
         + (conflicts.Length == 0 ? "" : "\r\n\r\nAlso detected: " + string.Join(", ", conflicts)
